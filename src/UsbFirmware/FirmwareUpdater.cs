@@ -56,7 +56,7 @@ namespace UsbFirmware
         /// Keys are the device-reported character, only '0' or '1' after LoadPageTable, so at most
         /// two pages are kept.
         /// </summary>
-        public Dictionary<char, FirmwareLayout.FirmwareFileInfo> Pages => _usbSnoSet;
+        public Dictionary<char, FirmwareLayout.FirmwareFileInfo> Pages() => _usbSnoSet;
         private readonly Dictionary<char, FirmwareLayout.FirmwareFileInfo> _usbSnoSet;
         private UsbCommander _use;
 
@@ -351,9 +351,8 @@ namespace UsbFirmware
             }
 
             value |= 1;
-            // Passes the hex digits of the value as a decimal int: 0x49 becomes 49. Hex digits a
-            // to f make Convert.ToInt32 throw.
-            ok = _use.SetAddressRange(address, Convert.ToInt32(Convert.ToString(value, 16)));
+            // The modified value itself is written back to the same register.
+            ok = _use.SetAddressRange(address, value);
             if (ok == false)
                 return false;
 
@@ -373,7 +372,7 @@ namespace UsbFirmware
                 return false;
             value = _use.ParseResponseLength(_use.ResponseBuffer);
             value &= ~0x80;
-            ok = _use.SetAddressRange(32904, Convert.ToInt32(Convert.ToString(value, 16)));
+            ok = _use.SetAddressRange(32904, value);
             if (ok == false)
                 return false;
 
@@ -615,18 +614,18 @@ namespace UsbFirmware
         {
             bool ok;
 
-            Pages.Clear();
+            Pages().Clear();
             byte[] nb = new byte[] { 0xFF, 0xFF, 0xFF, 0xFF };
             for (int i = 0; i < FirmwareLayout.KnownDeviceMaps.Count; i++)
             {
-                ok = ReadText(FirmwareLayout.KnownDeviceMaps[i].NameAddress, out string stringValue);
+                ok = ReadText(FirmwareLayout.KnownDeviceMaps[i].AppStartAddress, out string stringValue);
                 if (ok == false)
                     return false;
 
                 if (stringValue == System.Text.Encoding.UTF8.GetString(nb))
                 { continue; }
 
-                ok = ReadKey(FirmwareLayout.KnownDeviceMaps[i].KeyAddress, out char charValue);
+                ok = ReadKey(FirmwareLayout.KnownDeviceMaps[i].AppEndAddress, out char charValue);
                 if (ok == false)
                 { continue; }
 
@@ -634,17 +633,17 @@ namespace UsbFirmware
                 if (charValue != '0' && charValue != '1')
                 { charValue = '0'; }
 
-                ok = ReadNumber(FirmwareLayout.KnownDeviceMaps[i].SizeAddress, out int intValue);
+                ok = ReadNumber(FirmwareLayout.KnownDeviceMaps[i].BootStartAddress, out int intValue);
                 if (ok == false)
                 { continue; }
 
                 FirmwareLayout.FirmwareFileInfo sNObject = new()
                 {
-                    PageSize = FirmwareLayout.KnownDeviceMaps[i].PageSize,
+                    PageSize = FirmwareLayout.KnownDeviceMaps[i].Kilobytes,
                     Name = stringValue,
                     Size = intValue,
                 };
-                Pages.Add(charValue, sNObject);
+                Pages().Add(charValue, sNObject);
             }
             return true;
         }
@@ -656,8 +655,8 @@ namespace UsbFirmware
             {
                 return false;
             }
-            // Decodes the whole response buffer, not just the 4 requested bytes.
-            value = System.Text.Encoding.UTF8.GetString(_use.ResponseBuffer);
+            // Decodes only the 4 requested bytes at the start of the reply.
+            value = System.Text.Encoding.UTF8.GetString(_use.ResponseBuffer, 0, 4);
             return true;
         }
 

@@ -30,7 +30,7 @@ namespace UsbFirmware
         private List<byte> str = new List<byte>();
         
 
-        public byte[] LastBuffer
+        public byte[] ResponseBuffer
         {
             get { return dataArray; }
             private set { dataArray = value; }
@@ -68,12 +68,12 @@ namespace UsbFirmware
         }
 
         /// <summary>
-        /// ReadInfo request, the returned buffer is kept in LastBuffer
+        /// ReadInfo request, the returned buffer is kept in ResponseBuffer
         /// </summary>
         /// <returns>bool</returns>
         public bool ReadDeviceInfo()
         {
-            // 0xC1 is a vendor, device-to-host request, so the device fills _Data and LastBuffer
+            // 0xC1 is a vendor, device-to-host request, so the device fills _Data and ResponseBuffer
             // then holds the reply.
             _ReqType = 0xc1;
             _Req = (byte)UsbRequest.ReadInfo;
@@ -94,14 +94,14 @@ namespace UsbFirmware
             {
                 return false;
             }
-            // LastBuffer is updated only on success; after a failure it still holds the previous
+            // ResponseBuffer is updated only on success; after a failure it still holds the previous
             // reply.
-            LastBuffer = _Data;
+            ResponseBuffer = _Data;
             return true;
         }
 
         /// <summary>
-        /// SetAddress request, the returned buffer is kept in LastBuffer
+        /// SetAddress request, the returned buffer is kept in ResponseBuffer
         /// </summary>
         /// <param name="address">address to set</param>
         /// <returns>bool</returns>
@@ -125,7 +125,7 @@ namespace UsbFirmware
             {
                 return false;
             }
-            LastBuffer = _Data;
+            ResponseBuffer = _Data;
             return true;
         }
 
@@ -422,8 +422,8 @@ namespace UsbFirmware
             {
                 return false;
             }
-            // The 64-byte reply is kept in LastBuffer for the caller to parse.
-            LastBuffer = _Data;
+            // The 64-byte reply is kept in ResponseBuffer for the caller to parse.
+            ResponseBuffer = _Data;
             return true;
         }
     }

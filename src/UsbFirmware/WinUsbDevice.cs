@@ -106,6 +106,21 @@ namespace UsbFirmware {
             this.disposed = true;
         }
         /// <summary>
+        /// Frees the associated interface handles, then the WinUSB handle; safe to call again.
+        /// </summary>
+        private void ReleaseHandles() {
+            if (this.associatedHandles != null) {
+                foreach (IntPtr handle in this.associatedHandles) {
+                    WinUsb_Free(handle);
+                }
+                this.associatedHandles = null;
+            }
+            if (this.winUsbHandle != IntPtr.Zero) {
+                WinUsb_Free(this.winUsbHandle);
+                this.winUsbHandle = IntPtr.Zero;
+            }
+        }
+        /// <summary>
         /// Requests descriptor type 1 (device) into a ProtocolHeader. A short read is treated as an
         /// error, so the struct layout must match the full descriptor size.
         /// </summary>
@@ -713,12 +728,12 @@ namespace UsbFirmware {
             // Each known layout whose minimum size fits the file is probed. Two layouts resolving
             // to the same mode make Add throw.
             for (var mapIndex = 0; mapIndex < FirmwareLayout.KnownDeviceMaps.Count; mapIndex++) {
-                if (this.FileSizeKb() >= FirmwareLayout.KnownDeviceMaps[mapIndex].A) {
-                    Array.Copy(data, FirmwareLayout.KnownDeviceMaps[mapIndex].b, header, 0, 5);
+                if (this.FileSizeKb() >= FirmwareLayout.KnownDeviceMaps[mapIndex].Kilobytes) {
+                    Array.Copy(data, FirmwareLayout.KnownDeviceMaps[mapIndex].BootStartAddress, header, 0, 5);
                     if (TryParseHeader(header, out size)) {
-                        Array.Copy(data, FirmwareLayout.KnownDeviceMaps[mapIndex].a, versionBytes, 0, 4);
+                        Array.Copy(data, FirmwareLayout.KnownDeviceMaps[mapIndex].AppStartAddress, versionBytes, 0, 4);
                         version = System.Text.Encoding.UTF8.GetString(versionBytes);
-                        char mode = Convert.ToChar(data[FirmwareLayout.KnownDeviceMaps[mapIndex].B]);
+                        char mode = Convert.ToChar(data[FirmwareLayout.KnownDeviceMaps[mapIndex].AppEndAddress]);
                         // A mode byte other than '0' or '1' is inferred from the parsed size
                         // instead.
                         if (mode != '0' && mode != '1') {
@@ -728,7 +743,7 @@ namespace UsbFirmware {
                                 mode = '0';
                             }
                         }
-                        this.Sections().Add(mode, new FirmwareLayout.FirmwareFileInfo { PageSize = FirmwareLayout.KnownDeviceMaps[mapIndex].A, Name = version, Size = size });
+                        this.Sections().Add(mode, new FirmwareLayout.FirmwareFileInfo { PageSize = FirmwareLayout.KnownDeviceMaps[mapIndex].Kilobytes, Name = version, Size = size });
                     }
                 }
             }

@@ -896,7 +896,7 @@ namespace One_Click_Firmware_Upgrade.ViewModel
                         // address 524800. Example: a start address of 1048576 gives (1048576 -
                         // 524800) / 1024 = 511. The integer division drops any remainder below
                         // 1024 bytes.
-                        int FactoryLength = (FW_Device.Pages()['1'].dwFlashStartaddress - 524800) / 1024;
+                        int FactoryLength = (FW_Device.Pages()['1'].Size - 524800) / 1024;
 
                         // The confirmation is only asked when the computed count lies strictly
                         // between the region's PageCount and PageSize. Because && short-circuits,
@@ -935,17 +935,17 @@ namespace One_Click_Firmware_Upgrade.ViewModel
                 int startFlash;
                 if (device_info.Pages().ContainsKey('0'))
                 {
-                    startFlash = device_info.Pages()['0'].dwFlashStartaddress;
+                    startFlash = device_info.Pages()['0'].Size;
                 }
                 else
                 {
-                    startFlash = device_info.Pages()['1'].dwFlashStartaddress;
+                    startFlash = device_info.Pages()['1'].Size;
                 }
 
                 //If the device start address is not below the image's, the image's start address is used.
-                if (startFlash >= image.Sections()['0'].dwFlashStartaddress)
+                if (startFlash >= image.Sections()['0'].Size)
                 {
-                    return image.Sections()['0'].dwFlashStartaddress;
+                    return image.Sections()['0'].Size;
                 }
                 return startFlash;
             }

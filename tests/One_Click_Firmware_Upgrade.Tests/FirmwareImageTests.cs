@@ -1,0 +1,55 @@
+using System.IO;
+using UsbFirmware;
+using Xunit;
+
+namespace One_Click_Firmware_Upgrade.Tests
+{
+    public class FirmwareImageTests
+    {
+        private static FirmwareImage Load(byte[] data)
+        {
+            string path = ImageData.CreateFile(data);
+            try
+            {
+                return new FirmwareImage(path);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ReadsTheSectionAtAKnownMap()
+        {
+            byte[] data = new byte[64 * 1024];
+            ImageData.WriteEntry(data, FirmwareLayout.KnownDeviceMaps[0], "V123", (byte)'1', 0x80200);
+
+            FirmwareImage image = Load(data);
+
+            FirmwareLayout.FirmwareFileInfo section = Assert.Single(image.Sections(), s => s.Key == '1').Value;
+            Assert.Single(image.Sections());
+            Assert.Equal("V123", section.Name);
+            Assert.Equal(0x80200, section.Size);
+            Assert.Equal(64, section.PageSize);
+            Assert.Equal("V123", image.GetPrimaryVersion());
+        }
+
+        [Theory]
+        [InlineData(786944, '1')]
+        [InlineData(0x80200, '0')]
+        public void InfersTheModeFromTheSizeWhenTheModeByteIsNeither(int size, char expected)
+        {
+            byte[] data = new byte[64 * 1024];
+            ImageData.WriteEntry(data, FirmwareLayout.KnownDeviceMaps[0], "V123", 0x00, size);
+
+            Assert.Equal(new[] { expected }, Load(data).Sections().Keys);
+        }
+
+        [Fact]
+        public void AFileTooSmallForAnyMapHasNoSection()
+        {
+            Assert.Empty(Load(new byte[1024]).Sections());
+        }
+    }
+}
