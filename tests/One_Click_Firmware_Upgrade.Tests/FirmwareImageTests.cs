@@ -27,8 +27,8 @@ namespace One_Click_Firmware_Upgrade.Tests
 
             FirmwareImage image = Load(data);
 
-            FirmwareLayout.FirmwareFileInfo section = Assert.Single(image.Sections(), s => s.Key == '1').Value;
-            Assert.Single(image.Sections());
+            Assert.Equal(new[] { '1' }, image.Sections().Keys);
+            FirmwareLayout.FirmwareFileInfo section = image.Sections()['1'];
             Assert.Equal("V123", section.Name);
             Assert.Equal(0x80200, section.Size);
             Assert.Equal(64, section.PageSize);

@@ -48,8 +48,8 @@ namespace One_Click_Firmware_Upgrade.Tests
 
             Assert.True(updater.LoadPageTable());
 
-            FirmwareLayout.FirmwareFileInfo page = Assert.Single(updater.Pages(), p => p.Key == '1').Value;
-            Assert.Single(updater.Pages());
+            Assert.Equal(new[] { '1' }, updater.Pages().Keys);
+            FirmwareLayout.FirmwareFileInfo page = updater.Pages()['1'];
             Assert.Equal("D001", page.Name);
             Assert.Equal(0xa1200, page.Size);
             Assert.Equal(128, page.PageSize);
