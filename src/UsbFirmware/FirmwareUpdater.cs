@@ -629,7 +629,8 @@ namespace UsbFirmware
                 if (ok == false)
                 { continue; }
 
-                // Any other key is stored as '0'. Two entries with the same key make Add throw.
+                // Any other key is stored as '0'. A later entry with the same key replaces the
+                // earlier one.
                 if (charValue != '0' && charValue != '1')
                 { charValue = '0'; }
 
@@ -643,7 +644,7 @@ namespace UsbFirmware
                     Name = stringValue,
                     Size = intValue,
                 };
-                Pages().Add(charValue, sNObject);
+                Pages()[charValue] = sNObject;
             }
             return true;
         }

@@ -390,7 +390,7 @@ namespace UsbFirmware {
             uint transferred;
             bool succeeded;
             fixed (byte* data = buffer) {
-                succeeded = WinUsb_WritePipe(this.GetInterfaceHandle(interfaceIndex), pipeId, data + offset, (uint)count, out transferred, IntPtr.Zero);
+                succeeded = WinUsb_ReadPipe(this.GetInterfaceHandle(interfaceIndex), pipeId, data + offset, (uint)count, out transferred, IntPtr.Zero);
             }
             if (!succeeded || transferred != count) {
                 throw UsbException.A(TextResources.StringTable.GetString74());
@@ -725,8 +725,8 @@ namespace UsbFirmware {
                 return;
             }
             int size;
-            // Each known layout whose minimum size fits the file is probed. Two layouts resolving
-            // to the same mode make Add throw.
+            // Each known layout whose minimum size fits the file is probed. A later layout resolving
+            // to the same mode replaces the earlier one.
             for (var mapIndex = 0; mapIndex < FirmwareLayout.KnownDeviceMaps.Count; mapIndex++) {
                 if (this.FileSizeKb() >= FirmwareLayout.KnownDeviceMaps[mapIndex].Kilobytes) {
                     Array.Copy(data, FirmwareLayout.KnownDeviceMaps[mapIndex].BootStartAddress, header, 0, 5);
@@ -743,7 +743,7 @@ namespace UsbFirmware {
                                 mode = '0';
                             }
                         }
-                        this.Sections().Add(mode, new FirmwareLayout.FirmwareFileInfo { PageSize = FirmwareLayout.KnownDeviceMaps[mapIndex].Kilobytes, Name = version, Size = size });
+                        this.Sections()[mode] = new FirmwareLayout.FirmwareFileInfo { PageSize = FirmwareLayout.KnownDeviceMaps[mapIndex].Kilobytes, Name = version, Size = size };
                     }
                 }
             }

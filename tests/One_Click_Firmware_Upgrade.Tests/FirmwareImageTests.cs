@@ -47,6 +47,19 @@ namespace One_Click_Firmware_Upgrade.Tests
         }
 
         [Fact]
+        public void KeepsTheLaterOfTwoMapsWithTheSameMode()
+        {
+            byte[] data = new byte[128 * 1024];
+            ImageData.WriteEntry(data, FirmwareLayout.KnownDeviceMaps[0], "V064", (byte)'0', 0x80200);
+            ImageData.WriteEntry(data, FirmwareLayout.KnownDeviceMaps[1], "V128", (byte)'0', 0x90200);
+
+            FirmwareImage image = Load(data);
+
+            Assert.Equal(new[] { '0' }, image.Sections().Keys);
+            Assert.Equal("V128", image.GetPrimaryVersion());
+        }
+
+        [Fact]
         public void AFileTooSmallForAnyMapHasNoSection()
         {
             Assert.Empty(Load(new byte[1024]).Sections());

@@ -56,6 +56,20 @@ namespace One_Click_Firmware_Upgrade.Tests
         }
 
         [Fact]
+        public void LoadPageTable_KeepsTheLaterOfTwoMapsWithTheSameKey()
+        {
+            ImageData.WriteEntry(device.Flash, FirmwareLayout.KnownDeviceMaps[0], "D000", (byte)'0', 0x90200);
+            // A key other than '0' or '1' is stored as '0' too.
+            ImageData.WriteEntry(device.Flash, FirmwareLayout.KnownDeviceMaps[4], "D004", (byte)'x', 0xc0200);
+            FirmwareUpdater updater = new FirmwareUpdater(device);
+
+            Assert.True(updater.LoadPageTable());
+
+            Assert.Equal(new[] { '0' }, updater.Pages().Keys);
+            Assert.Equal("D004", updater.Pages()['0'].Name);
+        }
+
+        [Fact]
         public void LoadPageTable_FailsWhenTheNameCannotBeRead()
         {
             device.Unplugged = true;
