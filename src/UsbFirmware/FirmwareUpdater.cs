@@ -136,9 +136,9 @@ namespace UsbFirmware
         }
 
         /// <summary>
-        /// Sends data in packets of MaxPacketSize0 minus a 5-byte header, with the 16-bit target
-        /// address in bytes 2 and 3. Clears the caller's data array when it finishes, but not when
-        /// a send fails.
+        /// Sends data in packets of MaxPacketSize0 minus 5 bytes: a 4-byte header, with the 16-bit
+        /// target address in bytes 2 and 3, and the checksum that SendDataBlock writes last. Clears
+        /// the caller's data array when it finishes, but not when a send fails.
         /// </summary>
         private bool WriteBlock(int address, byte[] data, IProgress<int> progress)
         {
